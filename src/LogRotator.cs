@@ -96,9 +96,8 @@ namespace BrilaLix.hyperDroid
             }
 
             // MaximumSize is in KiB: with 512 the log rotates once it reaches 524288 bytes. The
-            // product is int arithmetic, so a value above about two million overflows before the
-            // comparison with the long length.
-            if (file.Length < (sMaximumSize * 1024))
+            // product is long arithmetic, so a large value does not overflow.
+            if (file.Length < (sMaximumSize * 1024L))
             {
                 Console.WriteLine("Not rotating '{0}'", aCurFilePath);
                 return false;
