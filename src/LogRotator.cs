@@ -139,8 +139,8 @@ namespace BrilaLix.hyperDroid
                         try
                         {
                             // File.Move throws when the destination exists, so a leftover target
-                            // is removed first. This happens after an earlier delete or move
-                            // failed.
+                            // is removed first. This happens only after the delete of the oldest
+                            // copy failed.
                             if (File.Exists(aNewPath))
                             {
                                 File.Delete(aNewPath);
@@ -151,12 +151,15 @@ namespace BrilaLix.hyperDroid
                         {
                             Console.WriteLine("Cannot move '{0}' to '{1}'", aPreviousPath, aNewPath);
                             Console.WriteLine(ex.ToString());
+                            // A failed move ends the shift, so no kept copy is deleted or
+                            // overwritten; the log stays in place and its writer is not told.
+                            return false;
                         }
                     }
                 }
             }
 
-            // Slot 0 is free only if the shift above succeeded. With BacklogCount 0 or less the
+            // Slot 0 is free here, as a failed shift returns above. With BacklogCount 0 or less the
             // loop never runs, and an existing copy 0 is overwritten here.
             aNewPath = MakeFileName(template, 0);
 
@@ -193,8 +196,7 @@ namespace BrilaLix.hyperDroid
                 try
                 {
                     Console.WriteLine("Signaling log rotation event");
-                    // The text after the "EVENT:" prefix is passed in, but EventSignal always
-                    // opens the same fixed global event.
+                    // The text after the "EVENT:" prefix is the name of the event to set.
                     EventSignal(method.Substring(6));
                 }
                 catch (System.Exception ex)
@@ -217,7 +219,7 @@ namespace BrilaLix.hyperDroid
         {
             // Modify rights are enough to call Set. OpenExisting throws when the service has not
             // created the event; the caller catches that.
-            EventWaitHandle e = EventWaitHandle.OpenExisting(@"Global\BrilaLix_Core_Service_LogRotate_Event", EventWaitHandleRights.Modify);
+            EventWaitHandle e = EventWaitHandle.OpenExisting(name, EventWaitHandleRights.Modify);
             e.Set();
         }
 

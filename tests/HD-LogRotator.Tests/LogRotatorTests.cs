@@ -103,7 +103,7 @@ namespace BrilaLix.hyperDroid.Tests
             string aLog = Log("s.log", 1024);
             string aService = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CoreService.exe");
 
-            string aOutput = Run(1, 3, new[] { "s.log|s.log.%NUM%|EVENT:Service" }, aService);
+            string aOutput = Run(1, 3, new[] { @"s.log|s.log.%NUM%|EVENT:Global\BrilaLix_Core_Service_LogRotate_Event" }, aService);
 
             Assert.True(File.Exists(aLog + ".0"));
             Assert.Contains("Signaling log rotation event", aOutput);
